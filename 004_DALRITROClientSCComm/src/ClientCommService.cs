@@ -2197,9 +2197,9 @@ namespace DALRITRO.Client.SCComm
                         {
                             this._checkInternetTime = DateTime.Now;
 
-                            SignatureDownloadSource source = updater.UserDefinedPath.StartsWith(@"\\") ? SignatureDownloadSource.Custom :
+                            SignatureDownloadSource source3 = updater.UserDefinedPath.StartsWith(@"\\") ? SignatureDownloadSource.Custom :
                                 SignatureDownloadSource.Internet;
-                            DownloadSignatures(updater.UserDefinedPath, source, out version);
+                            DownloadSignatures(updater.UserDefinedPath, source3, out version);
                             if (String.IsNullOrEmpty(version))
                             {
                                 Logger.Instance.Info("Update from user defined source completed, no new signatures available");

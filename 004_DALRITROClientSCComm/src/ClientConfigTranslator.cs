@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using System.Text;
 using System.Threading;
 using ApiClients.SCClientServiceApi;
+using SCClientServiceProxy = ApiClients.SCClientServiceApi.SCClientServiceProxy;
 using SC.Common;
 using Microsoft.Win32;
 using System.Globalization;
