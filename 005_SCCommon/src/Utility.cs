@@ -141,6 +141,11 @@ namespace SC.Common
         /// </summary>
         public static bool ExecuteProgramWithExitCode(string fileName, string arguments, int timeout, out int exitCode)
         {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // Mono splits the argument string like a shell, where a backslash escapes.
+                arguments = arguments.Replace("\\", "\\\\");
+            }
             ProcessStartInfo startInfo = new ProcessStartInfo(fileName, arguments)
             {
                 UseShellExecute = false,
