@@ -504,6 +504,8 @@ namespace DALRITRO.Client.SCComm
             _commandFileSystemWatcher = new FileSystemWatcher();
             _commandFileSystemWatcher.Path = ClientCommandMonitor.RxCmdDir;
             _commandFileSystemWatcher.Renamed += new RenamedEventHandler(_cmdFileRenameWatcherTimer.OnFileChanged);
+            // Mono's watcher reports a rename as the Created event of the new name.
+            _commandFileSystemWatcher.Created += new FileSystemEventHandler(_cmdFileRenameWatcherTimer.OnFileChanged);
             _commandFileSystemWatcher.EnableRaisingEvents = true;
         }
 

@@ -7,9 +7,9 @@ using System.Threading;
 namespace SC.Common
 {
     /// <summary>
-    /// Sits between a FileSystemWatcher and its handler: an event is handed on, on a thread of its
-    /// own and with this object as sender, as soon as its file can be opened exclusively (or is
-    /// gone); until then it is checked again every half second.
+    /// Sits between a FileSystemWatcher and its handler (Created or Renamed events): an event is
+    /// handed on, on a thread of its own and with this object as sender, as soon as its file can
+    /// be opened exclusively (or is gone); until then it is checked again every half second.
     /// </summary>
     public class FileWatcherTimer : IDisposable
     {
@@ -67,7 +67,11 @@ namespace SC.Common
             {
                 try
                 {
-                    _handler.DynamicInvoke(this, e);
+                    // A rename seen as the Created event of the new name reaches a rename
+                    // handler as a rename from an unknown name.
+                    _handler.DynamicInvoke(this, _handler is RenamedEventHandler && !(e is RenamedEventArgs)
+                        ? new RenamedEventArgs(WatcherChangeTypes.Renamed, Path.GetDirectoryName(e.FullPath), e.Name, string.Empty)
+                        : e);
                 }
                 catch (Exception ex)
                 {

@@ -3,7 +3,7 @@
 // One program, installed under each name the agent starts: every call appends its program name
 // and arguments to calls.txt beside it; the list calls (/shield-list FILE, /excl-list FILE) are
 // answered from what earlier add and delete calls left; /scan writes a scan report with no
-// threats where the agent reads them; /update records the signature version the agent left in
+// threats where the agent reads them after a few seconds; /update records the signature version the agent left in
 // version.check as the installed one. Every call exits 0.
 using System;
 using System.Collections.Generic;
@@ -60,6 +60,8 @@ namespace CoreClient
                     WriteState("exclusions.txt", ReadState("exclusions.txt").Where(line => line != string.Join(" ", args.Skip(1))));
                     break;
                 case "/scan":
+                    // A scan takes a while.
+                    System.Threading.Thread.Sleep(3000);
                     WriteScanReport(settings["reports"], args.Length > 1 ? args[1].TrimStart('-') : "quick");
                     break;
                 case "/update":
