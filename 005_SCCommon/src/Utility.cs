@@ -201,7 +201,14 @@ namespace SC.Common
         {
             try
             {
-                Directory.Delete(directory, recursive);
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    DeleteUnixDirectory(directory, recursive);
+                }
+                else
+                {
+                    Directory.Delete(directory, recursive);
+                }
             }
             catch (Exception ex)
             {
@@ -214,6 +221,38 @@ namespace SC.Common
 
         [DllImport("libc", SetLastError = true)]
         private static extern int chmod(string path, int mode);
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int unlink(string path);
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int rmdir(string path);
+
+        /// <summary>
+        /// Deletes through the C library: with MONO_IOMAP, Mono's Directory.Delete maps the
+        /// backslashes of a path even where the literal path exists (a folder named C:\).
+        /// </summary>
+        private static void DeleteUnixDirectory(string directory, bool recursive)
+        {
+            if (recursive)
+            {
+                foreach (string file in Directory.GetFiles(directory))
+                {
+                    if (unlink(file) != 0)
+                    {
+                        throw new IOException("Failed to delete " + file + ": error " + Marshal.GetLastWin32Error());
+                    }
+                }
+                foreach (string subDirectory in Directory.GetDirectories(directory))
+                {
+                    DeleteUnixDirectory(subDirectory, true);
+                }
+            }
+            if (rmdir(directory) != 0)
+            {
+                throw new IOException("Failed to delete " + directory + ": error " + Marshal.GetLastWin32Error());
+            }
+        }
 
         /// <summary>
         /// Lets every user read and write the file: full control for Users on Windows, mode 0666

@@ -164,8 +164,9 @@ namespace ManagementServer
                 if (method == "RegisterClientEx")
                 {
                     ClientInfo clientInfo = Read<ClientInfo>(request, "clientInfo");
-                    Guid clientID = clientInfo.x_ID ?? Guid.NewGuid();
+                    // A known client keeps its ID; any other gets a new one.
                     List<string> clients = Clients();
+                    Guid clientID = clientInfo.x_ID.HasValue && clients.Contains(clientInfo.x_ID.Value.ToString()) ? clientInfo.x_ID.Value : Guid.NewGuid();
                     if (!clients.Contains(clientID.ToString()))
                     {
                         File.AppendAllLines(DataFile("clients.txt"), new[] { clientID.ToString() });
