@@ -27,6 +27,27 @@ namespace Tests
         [DllImport("libc")]
         private static extern int mkdir(string path, int mode);
 
+        [DllImport("libc")]
+        private static extern int utime(string path, long[] times);
+
+        /// <summary>
+        /// Makes a folder in the stand-in of the system drive (the folder named C:\ of the
+        /// working folder), last written daysOld days ago.
+        /// </summary>
+        public string MakeSystemDriveFolder(string name, int daysOld)
+        {
+            string path = Path.Combine(RunDir, "C:\\") + "/" + name;
+            mkdir(path, Convert.ToInt32("755", 8));
+            long time = DateTimeOffset.Now.AddDays(-daysOld).ToUnixTimeSeconds();
+            utime(path, new[] { time, time });
+            return path;
+        }
+
+        [DllImport("libc")]
+        private static extern int access(string path, int mode);
+
+        public static bool Exists(string path) => access(path, 0) == 0;
+
         public AgentFixture()
         {
             Data = Path.Combine(_root, "server");

@@ -177,7 +177,12 @@ namespace Tests
         [Fact]
         public void AgentFollowsGroupAndAddressAndRegistersAgainWhenForgotten()
         {
+            string oldInstall = _fixture.MakeSystemDriveFolder("scclient_install_1", 2);
+            string newInstall = _fixture.MakeSystemDriveFolder("scclient_install_2", 0);
             StartAgentAndWaitUntilRunning();
+            Assert.False(AgentFixture.Exists(oldInstall));
+            Assert.True(AgentFixture.Exists(newInstall));
+            Assert.Contains("Delete directory: C:\\/scclient_install_1", AgentLog);
             string clientID = Setting("SCComm.xml", "Client");
             _fixture.WriteServerFile("group.txt", "00000000-0000-0000-0000-0000000000a1");
             AgentFixture.WaitFor(() => Setting("SCComm.xml", "Group") == "00000000-0000-0000-0000-0000000000a1", "the group to be saved");

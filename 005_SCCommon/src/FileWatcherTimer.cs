@@ -8,14 +8,15 @@ namespace SC.Common
 {
     /// <summary>
     /// Sits between a FileSystemWatcher and its handler (Created or Renamed events): an event is
-    /// handed on, on a thread of its own and with this object as sender, as soon as its file can
-    /// be opened exclusively (or is gone); until then it is checked again every half second.
+    /// handed on, on a thread of its own and with this object as sender, once its file is ready,
+    /// that is when its size and write time have not changed for a check period (or the file is
+    /// gone). Files are checked every half second.
     /// </summary>
     public class FileWatcherTimer : IDisposable
     {
         private const int CheckPeriod = 500;
         private readonly Delegate _handler;
-        private readonly Dictionary<string, FileSystemEventArgs> _pending = new Dictionary<string, FileSystemEventArgs>();
+        private readonly Dictionary<string, KeyValuePair<FileSystemEventArgs, string>> _pending = new Dictionary<string, KeyValuePair<FileSystemEventArgs, string>>();
         private readonly Timer _timer;
 
         public FileWatcherTimer(RenamedEventHandler handler)
@@ -39,24 +40,36 @@ namespace SC.Common
         /// </summary>
         public void OnFileChanged(object sender, FileSystemEventArgs e)
         {
-            if (IsReady(e.FullPath))
-            {
-                Dispatch(e);
-                return;
-            }
             lock (_pending)
             {
-                _pending[e.FullPath] = e;
+                _pending[e.FullPath] = new KeyValuePair<FileSystemEventArgs, string>(e, Stamp(e.FullPath));
             }
+        }
+
+        private static string Stamp(string path)
+        {
+            FileInfo file = new FileInfo(path);
+            return file.Exists ? file.Length + "/" + file.LastWriteTimeUtc.Ticks : null;
         }
 
         private void CheckPending(object state)
         {
-            List<FileSystemEventArgs> ready;
+            List<FileSystemEventArgs> ready = new List<FileSystemEventArgs>();
             lock (_pending)
             {
-                ready = _pending.Values.Where(e => IsReady(e.FullPath)).ToList();
-                ready.ForEach(e => _pending.Remove(e.FullPath));
+                foreach (var entry in _pending.ToList())
+                {
+                    string stamp = Stamp(entry.Key);
+                    if (stamp == null || stamp == entry.Value.Value)
+                    {
+                        ready.Add(entry.Value.Key);
+                        _pending.Remove(entry.Key);
+                    }
+                    else
+                    {
+                        _pending[entry.Key] = new KeyValuePair<FileSystemEventArgs, string>(entry.Value.Key, stamp);
+                    }
+                }
             }
             ready.ForEach(Dispatch);
         }
@@ -78,29 +91,6 @@ namespace SC.Common
                     Logger.Instance.Error("Failed to handle the change of {0}: {1}", e.FullPath, ex.InnerException ?? ex);
                 }
             }) { IsBackground = true }.Start();
-        }
-
-        private static bool IsReady(string path)
-        {
-            try
-            {
-                using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
-                {
-                    return true;
-                }
-            }
-            catch (FileNotFoundException)
-            {
-                return true;
-            }
-            catch (IOException)
-            {
-                return false;
-            }
-            catch (UnauthorizedAccessException)
-            {
-                return false;
-            }
         }
 
         public void Dispose()
