@@ -110,6 +110,8 @@ namespace Tests
         public void CommandsRunOnTheCoreClientAndAreReported()
         {
             StartAgentAndWaitUntilRunning();
+            string unknown = Path.Combine(ClientCommandMonitor.RxCmdDir, "Bogus_1.xml");
+            File.WriteAllText(unknown, "7");
             _fixture.WriteServerFile("commands.txt", "42 Quick_Scan\n43 Security_Protection_Exclusion <Paths><Path>C:\\Temp\\a.exe</Path><Path>C:\\Temp\\b dir</Path></Paths>\n");
             AgentFixture.WaitFor(() => _fixture.Calls.Contains("<commandID>43</commandID>\n  <startTime>") && Regex.IsMatch(_fixture.Calls, "FinishCommand xmlns[^\\]]*<commandID>42</commandID>"), "both commands to finish", 90);
 
@@ -118,7 +120,10 @@ namespace Tests
             Assert.Contains("mbamapi.exe /exclude C:\\Temp\\a.exe", _fixture.CoreClientCalls);
             Assert.Contains("mbamapi.exe /exclude \"C:\\Temp\\b dir\"", _fixture.CoreClientCalls);
             AgentFixture.WaitFor(() => _fixture.Calls.Contains("<scanResult>No threat</scanResult>"), "the scan report");
-            AgentFixture.WaitFor(() => !Directory.GetFiles(ClientCommandMonitor.RxCmdDir).Any(), "the command files to be deleted");
+            AgentFixture.WaitFor(() => Directory.GetFiles(ClientCommandMonitor.RxCmdDir).Length == 1, "the command files to be deleted");
+            Assert.True(File.Exists(unknown));
+            Assert.Contains("Cannot parse the command type of command file: " + unknown, AgentLog);
+            File.Delete(unknown);
         }
 
         [Fact]
