@@ -55,17 +55,15 @@ namespace SC.Common
                 info.MacAddress = network.MacAddress;
                 try
                 {
-                    NetworkInterface adapter = ClientHostInfo.GetNetworkInterface(network.IPAddress);
-                    if (adapter != null)
+                    if (network.Interface != null)
                     {
-                        IPInterfaceProperties properties = adapter.GetIPProperties();
+                        IPInterfaceProperties properties = network.Interface.GetIPProperties();
                         var gateway = properties.GatewayAddresses.FirstOrDefault(g => g.Address.AddressFamily == AddressFamily.InterNetwork);
                         info.DefaultGateway = gateway == null ? string.Empty : gateway.Address.ToString();
                         var dns = properties.DnsAddresses.Where(a => a.AddressFamily == AddressFamily.InterNetwork).ToArray();
                         info.PreferredDNS = dns.Length > 0 ? dns[0].ToString() : string.Empty;
                         info.AlternateDNS = dns.Length > 1 ? dns[1].ToString() : string.Empty;
-                        var unicast = properties.UnicastAddresses.First(a => a.Address.ToString() == network.IPAddress);
-                        info.SubnetMask = unicast.IPv4Mask == null ? string.Empty : unicast.IPv4Mask.ToString();
+                        info.SubnetMask = network.Address.IPv4Mask == null ? string.Empty : network.Address.IPv4Mask.ToString();
                     }
                 }
                 catch (Exception ex)

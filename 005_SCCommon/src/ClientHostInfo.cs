@@ -15,6 +15,13 @@ namespace SC.Common
         public string IPAddress { get; set; } = string.Empty;
 
         public string MacAddress { get; set; } = string.Empty;
+
+        /// <summary>
+        /// The interface and the address reported, for its other settings; null when none.
+        /// </summary>
+        internal NetworkInterface Interface { get; set; }
+
+        internal UnicastIPAddressInformation Address { get; set; }
     }
 
     /// <summary>
@@ -118,6 +125,8 @@ namespace SC.Common
                     UnicastIPAddressInformation address = candidate.GetIPProperties().UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
                     if (address != null)
                     {
+                        info.Interface = candidate;
+                        info.Address = address;
                         info.IPAddress = address.Address.ToString();
                         info.MacAddress = string.Join("-", candidate.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2")));
                         break;
@@ -129,14 +138,6 @@ namespace SC.Common
                 Logger.Instance.Error("Failed to get the network information: {0}", ex);
             }
             return info;
-        }
-
-        /// <summary>
-        /// The interface GetNetworkInfo reports, or null.
-        /// </summary>
-        internal static NetworkInterface GetNetworkInterface(string ipAddress)
-        {
-            return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.GetIPProperties().UnicastAddresses.Any(a => a.Address.ToString() == ipAddress));
         }
     }
 }
