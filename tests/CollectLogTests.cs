@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using DALRITRO.Client.SCComm;
 using DALRITRO.Client.Tools.CollectLog;
 using Ionic.Zip;
 using Microsoft.Win32;
@@ -21,13 +22,14 @@ namespace Tests
             Directory.CreateDirectory(output);
             string coreClient = Path.Combine(CommonData, "Draberia", "Draberia' Anti-Malware");
             string exploit = Path.Combine(CommonData, "Draberia", "Draberia Anti-Exploit");
-            foreach (string folder in new[] { Path.Combine(CommonData, "sccomm", "Logs"), Path.Combine(coreClient, "Configuration"), Path.Combine(coreClient, "Logs"), exploit })
+            foreach (string folder in new[] { Path.Combine(CommonData, "sccomm", "Logs"), Path.Combine(coreClient, "Configuration"), ClientLogMonitor.ClientProtectionLogDirectory, ClientLogMonitor.ArchivedMBAELogDirectory, exploit })
             {
                 Directory.CreateDirectory(folder);
             }
             File.WriteAllText(Path.Combine(CommonData, "sccomm", "Logs", "collect-test.txt"), "agent log");
             File.WriteAllText(Path.Combine(coreClient, "Configuration", "collect-test.conf"), "setting");
-            File.WriteAllText(Path.Combine(coreClient, "Logs", "collect-test.log"), "core log");
+            File.WriteAllText(Path.Combine(ClientLogMonitor.ClientProtectionLogDirectory, "collect-test.log"), "core log");
+            File.WriteAllText(Path.Combine(ClientLogMonitor.ArchivedMBAELogDirectory, "archived-collect-test.log"), "forwarded exploit log");
             File.WriteAllText(Path.Combine(exploit, "mbae-service.log"), "exploit log");
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Draberia' Anti-Malware\Sub", "collecttest", "value 1");
 
@@ -45,7 +47,7 @@ namespace Tests
                 Assert.Contains("MBAMFiles/collect-test.conf", names);
                 Assert.Contains("MBAMLogs/collect-test.log", names);
                 Assert.Contains("MBAELogs/mbae-service.log", names);
-                Assert.Contains("MBAEFiles/", names);
+                Assert.Contains("MBAEFiles/Logs/archived-collect-test.log", names);
                 Assert.DoesNotContain("mbam.dmp", names);
                 using (var reader = new StreamReader(zip["client.reg"].OpenReader(), System.Text.Encoding.Unicode))
                 {

@@ -36,18 +36,18 @@ namespace DALRITRO.Client.SCComm
         /// </summary>
         public static readonly string ClientProtectionLogDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            @"Malwarebytes\Malwarebytes' Anti-Malware\Logs");
+            ClientConsts.DirName, "Logs");
 
         public static readonly string MBAELogDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            @"Malwarebytes Anti-Exploit");
+            MBAEPathConsts.DirName);
 
         public static readonly string ArchivedMBAELogDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            @"Malwarebytes Anti-Exploit\Logs");
+            MBAEPathConsts.DirName, "Logs");
 
         private static readonly string ClientScanLogDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)
-            + @"\Malwarebytes\Malwarebytes' Anti-Malware\Logs";
+            + @"\" + ClientConsts.DirName + @"\Logs";
         // For protection log check interval
         private const int CheckFrequency = 5000;
         private const string ProtectionFileNameTemplate = @"protection-log-yyyy-MM-dd";
@@ -1246,7 +1246,7 @@ namespace DALRITRO.Client.SCComm
             // common application data
             string ProfilePath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             
-            string logDir = Path.Combine(ProfilePath, @"Malwarebytes\Malwarebytes' Anti-Malware\Logs");
+            string logDir = Path.Combine(ProfilePath, ClientConsts.DirName, "Logs");
             if (Directory.Exists(logDir))
             {
                 allLogDirs.Add(logDir);
@@ -1265,7 +1265,7 @@ namespace DALRITRO.Client.SCComm
                     // comparison ignores case.
                     if (String.Compare(logDir, ProfilePath, true) != 0)
                     {
-                        logDir = Path.Combine(logDir, @"Malwarebytes\Malwarebytes' Anti-Malware\Logs");
+                        logDir = Path.Combine(logDir, ClientConsts.DirName, "Logs");
                         if (Directory.Exists(logDir))
                         {
                             allLogDirs.Add(logDir);
