@@ -63,6 +63,9 @@ namespace Tests
         {
             Assert.Throws<SecurityFault>(() => new CustomUsernameTokenManager().VerifyToken(new UsernameToken("admin", "pw", PasswordOption.SendPlainText)));
             Assert.Contains("Failed to get password. Token.UserName: admin", EventLogText());
+            // A name that carries a hash of the caller's own after '|' is no stored hash.
+            var hash = BCrypt.Net.BCrypt.HashPassword("pw");
+            Assert.Throws<SecurityFault>(() => new CustomUsernameTokenManager().VerifyToken(new UsernameToken("admin|" + hash, "pw", PasswordOption.SendPlainText)));
         }
 
         [Fact]

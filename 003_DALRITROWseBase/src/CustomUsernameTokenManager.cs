@@ -161,12 +161,14 @@ namespace DALRITRO.WseBase
 
                     try
                     {
-                        // A failure to load the config is swallowed on purpose. The null config
-                        // then skips the lookup, so the request ends up at the empty-hash log
-                        // entry below.
+                        // A failure to load the config is logged. The null config then skips
+                        // the lookup, so the request ends up at the empty-hash log entry below.
                         config = new ServiceConfigFileHelper(_serverConfigPath);
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        Utility.WriteEventLogWithNoException("MeeServer", string.Format("Failed to load the service config: {0}", ex), EventLogEntryType.Error);
+                    }
 
                     if (config != null)
                     {
@@ -290,8 +292,9 @@ namespace DALRITRO.WseBase
             }
 
 
-            // If the stored hash itself held '|', data[1] would hold only the part before it.
-            var data = authenticatedPassword.Split(new char[] { '|' });
+            // The stored hash is what follows the last '|': a user name may hold '|', a hash never does.
+            var separator = authenticatedPassword.LastIndexOf('|');
+            var data = separator < 0 ? null : new[] { authenticatedPassword.Substring(0, separator), authenticatedPassword.Substring(separator + 1) };
 
             if ((data == null) || (data.Length < 2))
             {
@@ -299,7 +302,7 @@ namespace DALRITRO.WseBase
             }
 
 
-            // data[1] is the stored hash that AuthenticateToken placed after the first '|'. A
+            // data[1] is the stored hash that AuthenticateToken placed after the last '|'. A
             // mismatch throws here, so IsVerify below is only set after a successful check.
             if (!Hash.BCryptVerify(token.Password, data[1]))
             {
