@@ -106,7 +106,7 @@ namespace Tests
             }
         }
 
-        private Process Run(string program, string arguments, string workingDirectory = null, bool interactive = false)
+        public Process Run(string program, string arguments, string workingDirectory = null, bool interactive = false)
         {
             var startInfo = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", Path.Combine(Bin, program), arguments))
             {

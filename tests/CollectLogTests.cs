@@ -14,6 +14,12 @@ namespace Tests
     public class CollectLogTests
     {
         private static readonly string CommonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        private readonly AgentFixture _fixture;
+
+        public CollectLogTests(AgentFixture fixture)
+        {
+            _fixture = fixture;
+        }
 
         [Fact]
         public void CollectsLogsSettingsAndRegistryIntoTheArchive()
@@ -48,7 +54,7 @@ namespace Tests
                 Assert.Contains("MBAMLogs/collect-test.log", names);
                 Assert.Contains("MBAELogs/mbae-service.log", names);
                 Assert.Contains("MBAEFiles/Logs/archived-collect-test.log", names);
-                Assert.DoesNotContain("mbam.dmp", names);
+                Assert.DoesNotContain(names, name => name.EndsWith(".dmp"));
                 using (var reader = new StreamReader(zip["client.reg"].OpenReader(), System.Text.Encoding.Unicode))
                 {
                     string export = reader.ReadToEnd();
@@ -57,6 +63,47 @@ namespace Tests
                 }
             }
             Assert.False(Directory.GetDirectories(Path.GetTempPath(), "ccltmp*").Any());
+            Directory.Delete(output, true);
+        }
+
+        private int Collect(string output)
+        {
+            using (var process = _fixture.Run("CollectLog.exe", string.Format("\"{0}\" logs.zip", output)))
+            {
+                bool exited = process.WaitForExit(60000);
+                if (!exited)
+                {
+                    process.Kill();
+                }
+                Assert.True(exited, "CollectLog ended without a warning box");
+                return process.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void CollectsWithoutAgentLogsWithEmptyOnesAndOverAnOldArchive()
+        {
+            string output = Path.Combine(Path.GetTempPath(), "collectlog-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(output);
+            string agentLogs = Path.Combine(CommonData, "sccomm", "Logs");
+            if (Directory.Exists(agentLogs))
+            {
+                Directory.Delete(agentLogs, true);
+            }
+            Assert.Equal(0, Collect(output));
+
+            Directory.CreateDirectory(agentLogs);
+            File.WriteAllText(Path.Combine(agentLogs, "empty.txt"), string.Empty);
+            using (var old = new ZipFile())
+            {
+                old.AddEntry("client.reg", "an earlier run's");
+                old.Save(Path.Combine(Path.GetTempPath(), "logs.zip"));
+            }
+            Assert.Equal(0, Collect(output));
+            using (ZipFile zip = ZipFile.Read(Path.Combine(output, "logs.zip")))
+            {
+                Assert.Contains("sccomm/empty.txt", zip.Entries.Select(e => e.FileName));
+            }
             Directory.Delete(output, true);
         }
     }

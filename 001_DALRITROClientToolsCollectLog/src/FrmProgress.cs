@@ -93,7 +93,7 @@ namespace DALRITRO.Client.Tools.CollectLog
         {
             // Cancel aborts this thread. ThreadAbortException is caught separately so no warning
             // box appears, and the runtime raises it again at the end of that catch, so the thread
-            // still ends. Temp cleanup at the end runs only when every step succeeds.
+            // still ends. The temp folder and a partial archive are removed however the work ends.
             try
             {
                 long copiedLength = 0;
@@ -123,7 +123,8 @@ namespace DALRITRO.Client.Tools.CollectLog
                     UpdateProcess(0.1);
                     foreach (Process p in pp)
                     {
-                        DALRITRO.Common.Utility.CreateMiniDump(p, dumpDestFilePath);
+                        // One file per process, e.g. mbam.1234.dmp.
+                        DALRITRO.Common.Utility.CreateMiniDump(p, Path.ChangeExtension(dumpDestFilePath, p.Id + ".dmp"));
                     }
 
 
@@ -136,14 +137,13 @@ namespace DALRITRO.Client.Tools.CollectLog
                 
                 string clientLogPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "sccomm\\Logs");
                 DirectoryInfo di = new DirectoryInfo(clientLogPath);
-                FileInfo[] fileInfos = di.GetFiles("*.txt");
+                FileInfo[] fileInfos = di.Exists ? di.GetFiles("*.txt") : new FileInfo[0];
                 for (int i = 0; i < fileInfos.Length; i++)
                 {
                     clientLogLength += DALRITRO.Common.Utility.GetFileLength(Path.Combine(clientLogPath, fileInfos[i].Name));
                 }
-                // The "sccomm" subfolder is created only when the .txt logs total more than zero
-                // bytes.
-                if (clientLogLength > 0)
+                // The "sccomm" subfolder is created when there are .txt logs, empty ones too.
+                if (fileInfos.Length > 0)
                 {
                     if (!Directory.Exists(clientTempSavePath))
                         Directory.CreateDirectory(clientTempSavePath);
@@ -300,15 +300,15 @@ namespace DALRITRO.Client.Tools.CollectLog
                 // the output folder.
                 string tempZipFilePath = Path.Combine(tempPath, clientLogName);
                 
-                // Create an empty zip file.
-                using (ZipFile zip = new ZipFile(tempZipFilePath))
+                // Create an empty zip file; saving replaces an archive of that name left by an earlier run.
+                using (ZipFile zip = new ZipFile())
                 {
                     //Add Directory to zip 
                     zip.AddDirectory(tempDir);
 
                     // and save it.
                     zip.SaveProgress += ZipFileSaveProgress;
-                    zip.Save();
+                    zip.Save(tempZipFilePath);
                 }
 
                 File.Move(tempZipFilePath, destFilePath);
@@ -328,8 +328,15 @@ namespace DALRITRO.Client.Tools.CollectLog
             catch (ThreadAbortException) { } // don't caught it            
             catch (Exception ex)
             {
-                MessageBox.Show(this, ex.Message, "Draberia' Managed Client", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                Invoke(new Action(() => MessageBox.Show(this, ex.Message, "Draberia' Managed Client", MessageBoxButtons.OK, MessageBoxIcon.Warning)));
                 DialogResult = DialogResult.Cancel;
+            }
+            finally
+            {
+                if (Directory.Exists(tempDir))
+                    Directory.Delete(tempDir, true);
+                if (File.Exists(Path.Combine(Path.GetTempPath(), clientLogName)))
+                    File.Delete(Path.Combine(Path.GetTempPath(), clientLogName));
             }
         }
 
