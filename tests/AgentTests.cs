@@ -104,6 +104,12 @@ namespace Tests
                 .Replace("<PlainText>[", "<PlainText>").Replace("]; exploit exclusion", string.Empty);
             _fixture.WriteServerFile("policy.xml", second);
             AgentFixture.WaitFor(() => _fixture.CoreClientCalls.Contains(@"mbae-cli.exe /excl-del C:\Tools\app.exe") && _fixture.CoreClientCalls.Contains("/shield-del sc_winword"), "the second policy to be applied", 90);
+
+            // A policy without protection settings: those steps fail, the others are applied and the agent goes on.
+            _fixture.WriteServerFile("policy.xml", Regex.Replace(second, "<Protection>.*?</Protection>", string.Empty, RegexOptions.Singleline));
+            AgentFixture.WaitFor(() => AgentLog.Contains("Failed to apply a policy setting."), "the third policy to be applied", 90);
+            int statuses = Count("] SendClientStatus");
+            AgentFixture.WaitFor(() => Count("] SendClientStatus") > statuses + 1, "two more heartbeats");
         }
 
         [Fact]
@@ -135,21 +141,30 @@ namespace Tests
             File.WriteAllText(Path.Combine(ClientLogMonitor.ClientProtectionLogDirectory, "protection-log-" + today + "-a1b2c3.txt"),
                 "10:01:02\troot\tMESSAGE\tProtection started\r\n" +
                 "10:02:03\troot\tDETECTION\tC:\\bad\\x.exe\tTrojan.Test\tSUCCESS\r\n" +
-                "12/14/2026 10:03:04 AM\t1234\troot\tIP-BLOCK\tBlockedURLByIP(www.example.com (192.0.2.7))\r\n", Encoding.Unicode);
+                "12/14/2026 02:03:04 PM\t1234\troot\tIP-BLOCK\tBlockedURLByIP(www.example.com (192.0.2.7))\r\n" +
+                "10:04:05\troot\r\n", Encoding.Unicode);
             File.WriteAllText(Path.Combine(ClientLogMonitor.ClientProtectionLogDirectory, "protection-log-nodate.txt"), "10:01:02\troot\tMESSAGE\tx\r\n", Encoding.Unicode);
-            File.WriteAllText(Path.Combine(ClientLogMonitor.ClientProtectionLogDirectory, "mbam-log-" + today + " (10-00-00).xml"),
+            string scanReport = Path.Combine(Path.GetTempPath(), "mbam-log-" + today + " (10-00-00).xml");
+            File.WriteAllText(scanReport,
                 "<mbam-log><header><summary><type>full</type><processes>0</processes><modules>0</modules><keys>1</keys><values>0</values><datas>0</datas><folders>0</folders><files>1</files></summary></header>" +
                 "<items><item><vendor>Trojan.A</vendor><path>C:\\a.exe</path><action>SUCCESS</action></item><item><vendor>PUM.B</vendor><path>HKLM\\Software\\X</path><valuename>Run</valuename><action>none</action></item></items></mbam-log>");
+            File.SetLastWriteTime(scanReport, new DateTime(2026, 1, 2, 3, 4, 5));
+            File.Move(scanReport, Path.Combine(ClientLogMonitor.ClientProtectionLogDirectory, Path.GetFileName(scanReport)));
             string[] alert = { "2026-12-14 10:07:00", "root", "x", @"C:\Program Files\Internet Explorer\iexplore.exe", "p", "explorer.exe", "2", "999", "api", "0x1000", "mod.dll", "heap", "top", "bottom", "sp", "payload.exe", "abcd", "http://bad.example/", "proc", "extra" };
-            File.WriteAllText(Path.Combine(ClientLogMonitor.MBAELogDirectory, "mbae-alert.log"), string.Join(";", alert) + "\r\n", Encoding.Unicode);
+            string[] outOfRangeLayer = (string[])alert.Clone();
+            outOfRangeLayer[6] = "7";
+            File.WriteAllText(Path.Combine(ClientLogMonitor.MBAELogDirectory, "mbae-alert.log"), string.Join(";", alert) + "\r\n" + string.Join(";", outOfRangeLayer) + "\r\n", Encoding.Unicode);
 
             AgentFixture.WaitFor(() => _fixture.Calls.Contains("<scanResult>Threat detected</scanResult>") && _fixture.Calls.Contains("<ThreatName>Exploit attempt blocked</ThreatName>")
-                && _fixture.Calls.Contains("<ObjectScanned>BlockedURLByIP(www.example.com</ObjectScanned>"), "the logs to be sent");
+                && _fixture.Calls.Contains("<ObjectScanned>www.example.com</ObjectScanned>"), "the logs to be sent");
+            AgentFixture.WaitFor(() => File.Exists(Path.Combine(ClientLogMonitor.ClientProtectionLogDirectory, "archived-protection-log-" + today + "-a1b2c3.txt")), "the protection log to be archived");
 
             string calls = _fixture.Calls;
-            Assert.Contains("<Description>Protection started</Description>", calls);
+            Assert.Single(Regex.Matches(calls, "<Description>Protection started</Description>"));
+            Assert.Contains("<Time>" + today + "T14:03:04", calls);
+            Assert.Contains("<Time>2026-01-02T03:04:05</Time>", calls);
             Assert.Matches("<Operation>QUARANTINE</Operation>\\s*<ThreatName>Trojan.Test</ThreatName>", calls);
-            Assert.Contains("<ThreatName>www.example.com (192.0.2.7)</ThreatName>", calls);
+            Assert.Contains("<ThreatName>192.0.2.7</ThreatName>", calls);
             Assert.Contains(@"<ObjectScanned>HKLM\Software\X|Run</ObjectScanned>", calls);
             Assert.Contains("<Description>Full scan result: Threat detected</Description>", calls);
             Assert.Contains("<Application>Internet Explorer</Application>", calls);
@@ -157,6 +172,17 @@ namespace Tests
             Assert.True(File.Exists(Path.Combine(ClientLogMonitor.ClientProtectionLogDirectory, "protection-log-nodate.txt")));
             Assert.Contains(GlobalStrings.LogFileNameNotMeetRequirements_Message, AgentLog);
             Assert.Contains(Directory.GetFiles(ClientLogMonitor.ArchivedMBAELogDirectory), f => f.EndsWith("mbae-alert.log"));
+        }
+
+        [Fact]
+        public void AgentStartsWithoutPolicyWhileAnExploitAlertWaits()
+        {
+            File.Delete(Path.Combine(SccommConsts.SccommRootDir, "Policy.xml"));
+            Directory.CreateDirectory(ClientLogMonitor.MBAEThrLogDir);
+            string[] alert = { "host", "domain", @"C:\Apps\viewer.exe", "2", "BLOCK", "1", "2026-12-14 10:07:00", "TRUE", "root", "192.0.2.2", "mac", "description", "DETECTION", "1", "data", "MBAE", "payload.exe", "abcd", "http://bad.example/", "proc", "999" };
+            File.WriteAllText(Path.Combine(ClientLogMonitor.MBAEThrLogDir, "waiting.txt"), string.Join("\t", alert) + "\r\n");
+            StartAgentAndWaitUntilRunning();
+            AgentFixture.WaitFor(() => _fixture.Calls.Contains("<Application>viewer.exe</Application>"), "the waiting alert to be sent");
         }
 
         [Fact]

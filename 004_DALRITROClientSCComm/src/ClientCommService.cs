@@ -147,6 +147,7 @@ namespace DALRITRO.Client.SCComm
                 ClientCommunicator.Instance.CommandReceived -= new EventHandler<CommandReceivedEventArgs>(Communicator_CommandReceived);
                 ClientCommunicator.Instance.NewSignaturesAvailable -= new EventHandler<NewSignaturesAvailableEventArgs>(Communicator_NewSignaturesAvailable);
                 ClientCommunicator.Instance.ClientGroupChanged -= new EventHandler<ClientGroupChangedEventArgs>(Communicator_ClientGroupChanged);
+                ClientCommunicator.Instance.RegistrationRequired -= new Action(Communicator_RegistrationRequired);
 
                 // Stop file monitors and events.
                 if (_commandFileSystemWatcher != null)
@@ -351,7 +352,7 @@ namespace DALRITRO.Client.SCComm
         {
             Hashtable _appDic = new Hashtable();
 
-            foreach (ApplicationName item in this._policy.MBAESetting.Shields)
+            foreach (ApplicationName item in this._policy?.MBAESetting?.Shields ?? new ApplicationName[0])
             {
                 if (!_appDic.Contains(item.Name))
                 {
@@ -2002,12 +2003,12 @@ namespace DALRITRO.Client.SCComm
                     _lastReportSignature = DateTime.Now;
                 }
 
-                if (Utility.CompareVersionAutoPadding(ClientVersion, scVersion) > 0)
+                if (Utility.CompareVersionAutoPadding(ClientVersion, scVersion) != 0)
                 {
                     ClientVersion = scVersion;
                 }
 
-                if (Utility.CompareVersionAutoPadding(MbaeVersion, mbaeVersion) > 0)
+                if (Utility.CompareVersionAutoPadding(MbaeVersion, mbaeVersion) != 0)
                 {
                     MbaeVersion = mbaeVersion;
                 }

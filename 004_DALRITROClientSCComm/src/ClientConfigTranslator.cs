@@ -171,61 +171,61 @@ namespace DALRITRO.Client.SCComm
             // set policy settings and schedules asynchronously
             Thread[] saveThreads = new[]
                 {
-                    new Thread(obj =>
+                    new Thread(LogFailure(obj =>
                         {
                             ManualResetEvent saveThreadCompletedEvent = obj as ManualResetEvent;
                             // set the policy settings
                             SaveSettings(policy.Setting);
                             saveThreadCompletedEvent.Set();
                         }
-                    ),
+                    )),
 
-                    new Thread(obj =>
+                    new Thread(LogFailure(obj =>
                         {
                             ManualResetEvent saveThreadCompletedEvent = obj as ManualResetEvent;
                             // delete and set schedules via client api            
                             SaveSchedule(policy.Schedule);
                             saveThreadCompletedEvent.Set();
                         }
-                    ),
+                    )),
 
-                    new Thread(obj =>
+                    new Thread(LogFailure(obj =>
                         {
                             ManualResetEvent saveThreadCompletedEvent = obj as ManualResetEvent;
                             SaveUpdater(policy); 
                             saveThreadCompletedEvent.Set();
                         }
-                    ),
+                    )),
 
                     // save signature updater            
-                    new Thread(obj =>
+                    new Thread(LogFailure(obj =>
                         {
                             ManualResetEvent saveThreadCompletedEvent = obj as ManualResetEvent;
                             SaveSignatureUpdater(policy.SignatureUpdater);
                             saveThreadCompletedEvent.Set();
                         }
-                    ),
+                    )),
 
                     // save exclusions via client api            
-                    new Thread(obj =>
+                    new Thread(LogFailure(obj =>
                         {
                             ManualResetEvent saveThreadCompletedEvent = obj as ManualResetEvent;
                             SaveIgnoreList(policy.IgnoreList);
                             saveThreadCompletedEvent.Set();
                         }
-                    ),
+                    )),
 
                     // save protection settings            
-                    new Thread(obj =>
+                    new Thread(LogFailure(obj =>
                         {
                             ManualResetEvent saveThreadCompletedEvent = obj as ManualResetEvent;
                             SaveProtectionModule(policy.Protection);
                             saveThreadCompletedEvent.Set();
                         }
-                    ),
+                    )),
 
                     // set protection mode             
-                    new Thread(obj => 
+                    new Thread(LogFailure(obj => 
                         {
                             ManualResetEvent saveThreadCompletedEvent = obj as ManualResetEvent;
                             SetProtectionMode(policy.Protection.IsEnabledProtection);
@@ -237,25 +237,25 @@ namespace DALRITRO.Client.SCComm
 
                             saveThreadCompletedEvent.Set();
                         }
-                    ),
+                    )),
 
                     // save MBAE protection module settings
-                    new Thread(obj =>
+                    new Thread(LogFailure(obj =>
                         {
                             ManualResetEvent saveThreadCompletedEvent = obj as ManualResetEvent;
                             SaveMBAEProtectionModule(policy.MBAESetting);
                             saveThreadCompletedEvent.Set();
                         }
-                    ),
+                    )),
 
                     // save MBAE exclusion list
-                    new Thread(obj =>
+                    new Thread(LogFailure(obj =>
                         {
                             ManualResetEvent saveThreadCompletedEvent = obj as ManualResetEvent;
                             SaveMBAEExclusionList(policy.ExclusionList);
                             saveThreadCompletedEvent.Set();
                         }
-                    )
+                    ))
                 };
 
             int length = saveThreads.Length;
@@ -268,8 +268,32 @@ namespace DALRITRO.Client.SCComm
             }
 
             WaitHandle.WaitAll(saveCompletedEvents);
+            foreach (ManualResetEvent saveCompletedEvent in saveCompletedEvents)
+            {
+                saveCompletedEvent.Close();
+            }
 
             Logger.Instance.Debug("Policy settings completed.");
+        }
+
+        /// <summary>
+        /// Wraps a policy save step: a failure is logged and still signals the step's completion
+        /// event, so it neither ends the process nor keeps UsePolicy waiting.
+        /// </summary>
+        private static ParameterizedThreadStart LogFailure(ParameterizedThreadStart save)
+        {
+            return obj =>
+            {
+                try
+                {
+                    save(obj);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Instance.Error(ex, "Failed to apply a policy setting.");
+                    (obj as ManualResetEvent).Set();
+                }
+            };
         }
 
         /// <summary>
@@ -700,6 +724,7 @@ namespace DALRITRO.Client.SCComm
                         // shields that match the desired configuration are removed from the dictionary,
                         // the others are removed from the client; all remaining applications need to be added.
                         string[] existingSCApps = File.ReadAllLines(tempFilename, Encoding.Unicode);
+                        File.Delete(tempFilename);
                         foreach (var configuration in existingSCApps)
                         {
                             string[] configBits = Regex.Split(configuration, ";", RegexOptions.IgnoreCase);
@@ -923,7 +948,14 @@ namespace DALRITRO.Client.SCComm
                             }                                
                                                            
                             Logger.Instance.Debug("Trigger notification event..");
-                            EventWaitHandle.OpenExisting(IgnoreListUpdateNotificationEvent).Set();
+                            EventWaitHandle notificationEvent;
+                            if (EventWaitHandle.TryOpenExisting(IgnoreListUpdateNotificationEvent, out notificationEvent))
+                            {
+                                using (notificationEvent)
+                                {
+                                    notificationEvent.Set();
+                                }
+                            }
                         }
                     }
                     else
@@ -1392,7 +1424,10 @@ namespace DALRITRO.Client.SCComm
 
                 // let other process know that the database file has changed
                 Logger.Instance.Debug("Trigger notification event..");
-                EventWaitHandle.OpenExisting(DBEventName).Set();
+                using (EventWaitHandle dbEvent = EventWaitHandle.OpenExisting(DBEventName))
+                {
+                    dbEvent.Set();
+                }
             }
             catch (WaitHandleCannotBeOpenedException)
             {

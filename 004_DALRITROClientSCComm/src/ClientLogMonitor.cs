@@ -200,7 +200,7 @@ namespace DALRITRO.Client.SCComm
             {
                 foreach (string dir in clientlogDirs)
                 {
-                    scanLogFiles = Directory.GetFiles(dir, "mbam-log*.xml");
+                    scanLogFiles = Directory.Exists(dir) ? Directory.GetFiles(dir, "mbam-log*.xml") : new string[0];
                     files = files.Concat(scanLogFiles).ToArray();
                 }
             }
@@ -527,6 +527,7 @@ namespace DALRITRO.Client.SCComm
             {
                 // This is thrown before any output exists. PerformMonitor catches it and leaves
                 // the file unarchived, so it is attempted on every pass.
+                reader.Close();
                 throw new ArgumentException(GlobalStrings.LogFileNameNotMeetRequirements_Message);
             }
 
@@ -545,8 +546,16 @@ namespace DALRITRO.Client.SCComm
                         return;
                     }
 
-                    // convert line
-                    ConvertLineToScComm(dateString, line, ref dstSysLog, ref dstThreatLog);
+                    // convert line; a line with too few columns or an unreadable time is skipped,
+                    // so the rest is still sent and the file is archived once.
+                    try
+                    {
+                        ConvertLineToScComm(dateString, line, ref dstSysLog, ref dstThreatLog);
+                    }
+                    catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException)
+                    {
+                        Logger.Instance.Warn("Skipped protection log line: {0}", line);
+                    }
                 }
             }
             finally
@@ -582,9 +591,14 @@ namespace DALRITRO.Client.SCComm
                         return;
                     }
 
-                    // Double quotes are removed before splitting on ';'. At least three fields are
-                    // required, or indexing throws.
+                    // Double quotes are removed before splitting on ';'. A line with fewer than
+                    // three fields is skipped.
                     string[] data = line.Replace("\"", "").Split(new char[] { ';' });
+                    if (data.Length < 3)
+                    {
+                        Logger.Instance.Warn("Skipped MBAE system log line: {0}", line);
+                        continue;
+                    }
 
                     NetworkInfo networkInfo = ClientHostInfo.GetNetworkInfo();
                     if (networkInfo.IPAddress.Length == 0)
@@ -651,9 +665,15 @@ namespace DALRITRO.Client.SCComm
                         return;
                     }
 
-                    // Double quotes are removed before splitting on ';'. At least 20 fields are
-                    // required, because data[19] is read.
+                    // Double quotes are removed before splitting on ';'. A line with fewer than 20
+                    // fields, or whose layer is not an index of layerTypeValue, is skipped.
                     string[] data = line.Replace("\"", "").Split(new char[] { ';' });
+                    int layer;
+                    if (data.Length < 20 || !int.TryParse(data[6], out layer) || layer < 0 || layer >= layerTypeValue.Length)
+                    {
+                        Logger.Instance.Warn("Skipped MBAE security log line: {0}", line);
+                        continue;
+                    }
 
                     NetworkInfo networkInfo = ClientHostInfo.GetNetworkInfo();
                     if (networkInfo.IPAddress.Length == 0)
@@ -664,14 +684,11 @@ namespace DALRITRO.Client.SCComm
                     //E.g.: DESKTOP01    SECURITYCODE3    msinfo32.exe    4    BLOCK    1    2013-10-10T00:57:09.994Z    TRUE    Win7-PC    127.0.0.1    Attacked application: msinfo32.exe; Parent process name: 
                     //; Layer: BEHAVIOUR; Event type: HeapSprayAllocation; Stack location: 1E13C; Stack size: 10000; Start time: 10/9/2013 5:57:03 PM; Bytes injected: 1048756; Extra: num bytes: 1048756, address: 05D4FFFC   8    DETECTION    1    data    MBAE
                     StringBuilder lineBuilder = dstThreatLog;
-                    // data[6] must hold an integer from 0 to 3, because it indexes layerTypeValue
-                    // directly. For example, "2" gives "Malicious Memory Protection". Any other
-                    // value throws. The rows collected so far are still written by the finally
-                    // block, but the caller then skips archiving, so the source is read again on
-                    // the next pass.
+                    // data[6] holds an integer from 0 to 3, which indexes layerTypeValue. For
+                    // example, "2" gives "Malicious Memory Protection".
                     string description = "Attacked application: " + data[3]
                                         + "; Parent process name: " + data[5]
-                                        + "; Layer: " + layerTypeValue[Convert.ToInt32(data[6])]
+                                        + "; Layer: " + layerTypeValue[layer]
                                         + "; API ID: " + data[8]
                                         + "; Address: " + data[9]
                                         + "; Module: " + data[10]
@@ -751,9 +768,9 @@ namespace DALRITRO.Client.SCComm
             if (logTime.IndexOf("/") > 0)
             {
                 firstColumnVisble = 1;
-                // Only the second space-separated token is kept. For "MM/dd/yyyy hh:mm:ss AM" this
-                // leaves "hh:mm:ss", and the AM/PM marker is dropped.
-                logTime = logTime.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)[1];
+                // Only the time of day is kept, in 24-hour form: "MM/dd/yyyy hh:mm:ss PM" gives
+                // "HH:mm:ss".
+                logTime = DateTime.Parse(logTime, CultureInfo.GetCultureInfo("en-US")).ToString("HH:mm:ss", CultureInfo.InvariantCulture);
             }
 
             string clientUsername = data[1 + firstColumnVisble];
@@ -864,10 +881,9 @@ namespace DALRITRO.Client.SCComm
             {
                 string text = data[3 + firstColumnVisble];
                 string destUrl = string.Empty;
-                // The patterns are greedy. The first capture ends at the last '(' in the text, and
-                // the second runs from the first '(' to the last ')'. A field whose pattern does
-                // not match stays empty.
-                Match match = Regex.Match(text, @"(.+)\(");
+                // The host is the text between the first two '(', and the IP is the first text in
+                // parentheses that holds no other. A field whose pattern does not match stays empty.
+                Match match = Regex.Match(text, @"\(([^()]+)\(");
 
                 // BlockedURLByIP message
                 // Std:	2013 - 03 - 29 09:52:14	65.55.56.206	IP-BLOCK	BlockedURLByIP(www.msn.com (65.55.56.206))
@@ -878,7 +894,7 @@ namespace DALRITRO.Client.SCComm
                 }
                 
                 string destIP = string.Empty;
-                match = Regex.Match(text, @"\((.+)\)");
+                match = Regex.Match(text, @"\(([^()]+)\)");
                 if (match.Success)
                 {
                     destIP = match.Groups[1].Value.Trim();
@@ -1020,9 +1036,8 @@ namespace DALRITRO.Client.SCComm
                             }
 
                             string clientUsername = ClientHostInfo.GetUserName();
-                            // The record carries only the file's creation time, formatted as a
-                            // long time string in the current culture, with no date.
-                            string logTime = logCreationTime.ToLongTimeString();
+                            // The record carries the file's creation date and time.
+                            string logTime = logCreationTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                             NetworkInfo networkInfo = ClientHostInfo.GetNetworkInfo();
                             string clientPCName = ClientHostInfo.GetHostName();
                             string domainName = ClientHostInfo.GetDomain();
@@ -1226,8 +1241,7 @@ namespace DALRITRO.Client.SCComm
                 if (allUserOwnDataPath != null)
                 {
                     // The cache is checked only by the number of profile folders. A profile that
-                    // is replaced by another, or a log folder created under an existing profile,
-                    // is not picked up until that count changes.
+                    // is replaced by another is not picked up until that count changes.
                     if (AllUserDataPathCount == allUserOwnDataPath.Length)
                     {
                         return AllClientLogPath;
@@ -1266,11 +1280,9 @@ namespace DALRITRO.Client.SCComm
                     if (String.Compare(logDir, ProfilePath, true) != 0)
                     {
                         logDir = Path.Combine(logDir, ClientConsts.DirName, "Logs");
-                        if (Directory.Exists(logDir))
-                        {
-                            allLogDirs.Add(logDir);
-                            Logger.Instance.Debug("Client log path: " + logDir);
-                        }
+                        // Listed whether it exists yet or not, so a log folder made later is read.
+                        allLogDirs.Add(logDir);
+                        Logger.Instance.Debug("Client log path: " + logDir);
                     }
                 }
             }
@@ -1278,8 +1290,8 @@ namespace DALRITRO.Client.SCComm
             {
                 AllUserDataPathCount = 0;
             }
-            // The list is stored in a static field, so it is shared by every instance. It keeps
-            // only folders that existed when it was built.
+            // The list is stored in a static field, so it is shared by every instance. PerformMonitor
+            // skips the profile log folders that do not exist.
             AllClientLogPath = allLogDirs.ToArray();
             return AllClientLogPath;
         }
