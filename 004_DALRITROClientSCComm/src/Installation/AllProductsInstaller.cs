@@ -123,8 +123,8 @@ namespace DALRITRO.Client.SCComm.Installation
                 X64RegOps.X64RegistryKey _3232x64RegistryKey = new X64RegOps.X64RegistryKey(phkResult);
                 var melretroPath = _3232x64RegistryKey.GetRegkeyValue("InstallLocation");
                 // Any ransomware product already registered is uninstalled before the bundled
-                // setup runs, so the install that follows always starts from a fresh product.
-                if (!string.IsNullOrEmpty(melretroPath))
+                // setup runs, when that setup will install it, so the install starts from a fresh product.
+                if (!string.IsNullOrEmpty(melretroPath) && DoInstallProduct("EnableMELRETRO") == true && RequireInstallMelretro(_msiDirectory))
                 {
                     UninstallProduct(melretroPath, AlertProducts.Ransom);
                 }
@@ -172,7 +172,7 @@ namespace DALRITRO.Client.SCComm.Installation
 
             // The writable handle may be null when the key cannot be opened. DeleteSubKey returns
             // without doing anything in that case.
-            RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(corporateProductRegKey, true);
+            using RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(corporateProductRegKey, true);
             try
             {
                 if (mbamArgs.IsEnabled != null)
@@ -235,7 +235,7 @@ namespace DALRITRO.Client.SCComm.Installation
 
             // Installation runs only when the configuration value is present and non-zero and the
             // product's version check asks for it. A missing value (null) or "0" falls to the else
-            // branch, which still sets noError and calls Register.
+            // branch, which sets noError, but Register runs only for an enabled product.
             if (productToInstall.IsEnabled != null && (bool)productToInstall.IsEnabled &&
                 productToInstall.InstallationRequired(productToInstall.InstallerPath))
             {
@@ -286,7 +286,7 @@ namespace DALRITRO.Client.SCComm.Installation
                 Logger.Instance.Info($"{MethodBase.GetCurrentMethod().Name} - {printMsg}");
             }
 
-            if (noError)
+            if (noError && productToInstall.IsEnabled == true)
             {
                 Logger.Instance.Info($"{MethodBase.GetCurrentMethod().Name} - Register");
                 productToInstall.Register();
@@ -522,7 +522,7 @@ namespace DALRITRO.Client.SCComm.Installation
         private string GetProductPath(string regKey, string valueName)
         {
             var path = string.Empty;
-            var key = Registry.LocalMachine.OpenSubKey(regKey, false);
+            using var key = Registry.LocalMachine.OpenSubKey(regKey, false);
             if (key != null)
             {
                 var value = key.GetValue(valueName);
@@ -626,7 +626,7 @@ namespace DALRITRO.Client.SCComm.Installation
         /// </summary>
         private bool RequireInstallCoreClient(string sourcePath)
         {
-            var key = Registry.LocalMachine.OpenSubKey(MBAMCorporateKeyPath, false);
+            using var key = Registry.LocalMachine.OpenSubKey(MBAMCorporateKeyPath, false);
             if (key == null) { return true; }
 
             var currentVersion = string.Empty;
@@ -770,7 +770,7 @@ namespace DALRITRO.Client.SCComm.Installation
                 return;
             }
 
-            var key = Registry.LocalMachine.OpenSubKey(MBAECorporateKeyPath, true);
+            using var key = Registry.LocalMachine.OpenSubKey(MBAECorporateKeyPath, true);
 
             if (key == null) { return; }
 

@@ -315,7 +315,7 @@ namespace DALRITRO.Client.SCComm.Installation
                 if (!string.IsNullOrEmpty(uninstallerName))
                 {
                     Logger.Instance.Debug($"Deleting uninstaller key for {uninstallerName}");
-                    RegistryKey localMachineKey = RegistryHelper.OpenSubKey(Registry.LocalMachine, UninstallsCurrentVersion, true);
+                    using RegistryKey localMachineKey = RegistryHelper.OpenSubKey(Registry.LocalMachine, UninstallsCurrentVersion, true);
                     if (localMachineKey != null && RegistryHelper.SubKeyExists(localMachineKey, uninstallerName))
                     {
                         localMachineKey.DeleteSubKeyTree(uninstallerName);
@@ -688,7 +688,7 @@ namespace DALRITRO.Client.SCComm.Installation
 
             Logger.Instance.Debug("Get client upgrade code");
 
-            RegistryKey upgradeCodesKey = RegistryHelper.OpenSubKey(Registry.LocalMachine, UpgradeCodes);
+            using RegistryKey upgradeCodesKey = RegistryHelper.OpenSubKey(Registry.LocalMachine, UpgradeCodes);
             if (upgradeCodesKey != null)
             {
                 int upgradeCodeCnt = upgradeCodesKey.SubKeyCount;
@@ -711,8 +711,10 @@ namespace DALRITRO.Client.SCComm.Installation
                             upgradeCode = names[index];
 
                             Logger.Instance.Debug("Found the right upgrade code: " + upgradeCode);
+                            keyValue.Close();
                             break;
                         }
+                        keyValue.Close();
                     }
                     else
                     {
@@ -851,7 +853,7 @@ namespace DALRITRO.Client.SCComm.Installation
                 return;
             }
 
-            RegistryKey key = RegistryHelper.OpenSubKey(Registry.LocalMachine, componentsKey, true);
+            using RegistryKey key = RegistryHelper.OpenSubKey(Registry.LocalMachine, componentsKey, true);
             if (key == null)
             {
                 Logger.Instance.Debug($"Failed to open component registry key: {componentsKey}");
