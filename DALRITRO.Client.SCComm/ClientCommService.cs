@@ -323,7 +323,7 @@ namespace DALRITRO.Client.SCComm
             }
         }
 
-        private Hashtable GetAttactTypeValue()
+        private Hashtable GetAttackTypeValue()
         {
             Hashtable _appDic = new Hashtable();
             _appDic.Add(150, @"Java exploit attempt blocked");
@@ -490,8 +490,8 @@ namespace DALRITRO.Client.SCComm
 
             if (filePaths.Length > 0)
             {
-                IComparer comapre = new CommandFileComparer();
-                Array.Sort(filePaths, comapre);
+                IComparer comparer = new CommandFileComparer();
+                Array.Sort(filePaths, comparer);
 
                 foreach (string fullPath in filePaths)
                 {
@@ -590,8 +590,8 @@ namespace DALRITRO.Client.SCComm
 
             if (filePaths.Length > 0)
             {
-                IComparer comapre = new FileCreationTimeComparer();
-                Array.Sort(filePaths, comapre);
+                IComparer comparer = new FileCreationTimeComparer();
+                Array.Sort(filePaths, comparer);
 
                 foreach (string fullPath in filePaths)
                 {
@@ -647,7 +647,7 @@ namespace DALRITRO.Client.SCComm
                     if (File.Exists(e.FullPath))
                     {
                         long commandID = 0;      // command ID
-                        string ouFullPath = string.Empty;
+                        string commandResult = string.Empty;
                         using (StreamReader command = new StreamReader(e.FullPath))
                         {
                             string commandInfo = command.ReadLine();
@@ -673,7 +673,7 @@ namespace DALRITRO.Client.SCComm
                             }
                             if (command.Peek() >= 0)
                             {
-                                ouFullPath = command.ReadLine();
+                                commandResult = command.ReadLine();
                             }
 
                             command.Close();
@@ -698,20 +698,20 @@ namespace DALRITRO.Client.SCComm
                                 {
                                     Logger.Instance.Info("Reporting finishing command: {0}; start time: {1:yyyy-MM-dd hh:mm:ss.fff}", Enum.GetName(typeof(CommandTypeEnum), commandType), commandStartTime);
                                     string databaseVersion = string.Empty;
-                                    string databaeDate = string.Empty;
+                                    string databaseDate = string.Empty;
                                     if (commandType == CommandTypeEnum.Database_Update)
                                     {
-                                        ouFullPath = string.Empty;
+                                        commandResult = string.Empty;
                                         databaseVersion = GetCoreClientDBVersion();
-                                        databaeDate = GetCoreClientDBUpdateDate();
+                                        databaseDate = GetCoreClientDBUpdateDate();
                                         DateTime databaseUpdateTime;
-                                        if (databaeDate.Length > 0 && DateTime.TryParse(databaeDate, out databaseUpdateTime))
+                                        if (databaseDate.Length > 0 && DateTime.TryParse(databaseDate, out databaseUpdateTime))
                                         {
                                             signatureUpdateTime = databaseUpdateTime;
                                         }
-                                        ouFullPath = databaseVersion;
+                                        commandResult = databaseVersion;
                                     }
-                                    ClientCommunicator.Instance.FinishCommand(commandType, commandID, commandStartTime, signatureUpdateTime, 0, ouFullPath);
+                                    ClientCommunicator.Instance.FinishCommand(commandType, commandID, commandStartTime, signatureUpdateTime, 0, commandResult);
                                     Logger.Instance.Info("Reported finishing command: {0}; start time: {1:yyyy-MM-dd hh:mm:ss.fff}", Enum.GetName(typeof(CommandTypeEnum), commandType), commandStartTime);
                                     File.Delete(e.FullPath);
                                     if (commandType == CommandTypeEnum.Database_Update && Utility.CompareSignatureVersion(databaseVersion, _databaseVersion) > 0)
@@ -1058,7 +1058,7 @@ namespace DALRITRO.Client.SCComm
 
         private void MBAESecurityFileSystemWatcher_Created(object sender, FileSystemEventArgs e)
         {
-            Hashtable appDic = GetAttactTypeValue();
+            Hashtable appDic = GetAttackTypeValue();
             Hashtable allShieldApps = GetAllShieldApps();
             while (true)
             {
@@ -1813,8 +1813,8 @@ namespace DALRITRO.Client.SCComm
                 {
                     Logger.Instance.Debug(string.Format("Got {0} files from \"{1}\"", filePaths.Length, ClientCommandMonitor.RxCmdDir));
 
-                    IComparer comapre = new CommandFileComparer();
-                    Array.Sort(filePaths, comapre);
+                    IComparer comparer = new CommandFileComparer();
+                    Array.Sort(filePaths, comparer);
 
                     foreach (string fullPath in filePaths)
                     {
@@ -1938,8 +1938,7 @@ namespace DALRITRO.Client.SCComm
                 string policySummary = _policySummary;
                 Logger.Instance.Debug(string.Format("Policy Summary: {0}", _policySummary));
 
-                SC.Common.ClientEnviromentInfo clientEnviromentInfo = null;
-                clientEnviromentInfo = SC.Common.ClientEnviromentInfo.GetEnviromentInfo(true);
+                SC.Common.ClientEnviromentInfo clientEnviromentInfo = SC.Common.ClientEnviromentInfo.GetEnviromentInfo(true);
 
                 bool useIEProxy = _policy != null ? _policy.Updater.UseIEProxy : false;
                 if (!_lastUseIEProxy.HasValue || _lastUseIEProxy.Value != useIEProxy)
@@ -2041,7 +2040,7 @@ namespace DALRITRO.Client.SCComm
             {
                 SoapExceptionExInfo soapEx = new SoapExceptionExInfo(sex);
                 Logger.Instance.Error("Failed to send client status: {0}; {1}", soapEx.ErrMessage, sex);
-                if (soapEx.ErrNumber == 1004) // Server return 1004 means guid is not found.
+                if (soapEx.ErrNumber == SoapExceptionExInfo.ClientNotFound)
                 {
                     Guid clientID;
                     bool registrationResult = RegisterClient(out clientID);

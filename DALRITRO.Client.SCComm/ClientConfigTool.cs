@@ -52,8 +52,8 @@ namespace DALRITRO.Client.SCComm
             string configfile = Path.Combine(SccommConsts.SccommRootDir, "SCComm.xml");
             if (File.Exists(configfile))
             {
-                ConfigFileHelper configHelper1 = new ConfigFileHelper(configfile, true);
-                configValue = configHelper1.GetAppSetting(configName);
+                ConfigFileHelper configHelper = new ConfigFileHelper(configfile, true);
+                configValue = configHelper.GetAppSetting(configName);
             }
             return configValue;
         }
@@ -74,8 +74,8 @@ namespace DALRITRO.Client.SCComm
             string configfile = Path.Combine(SccommConsts.SccommRootDir, "SCCommInfo.xml");
             if (File.Exists(configfile))
             {
-                ConfigFileHelper configHelper1 = new ConfigFileHelper(configfile, true);
-                configValue = configHelper1.GetAppSetting(configName);
+                ConfigFileHelper configHelper = new ConfigFileHelper(configfile, true);
+                configValue = configHelper.GetAppSetting(configName);
             }
             return configValue;
         }
@@ -338,7 +338,7 @@ namespace DALRITRO.Client.SCComm
                 // value in use.
                 if (!String.Equals(value, _RemoteHost, StringComparison.OrdinalIgnoreCase))
                 {
-                    new ClientServiceAppConfigFileHelper(SccommConsts.SccommExeFullPath).SetRemoteHost(value);
+                    new ClientServiceAppConfigFileHelper(SccommConsts.SccommExeDirectory).SetRemoteHost(value);
                     _RemoteHost = value;
                 }
             }

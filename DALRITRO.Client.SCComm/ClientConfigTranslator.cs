@@ -816,7 +816,7 @@ namespace DALRITRO.Client.SCComm
             try
             {
                 int exitCode;
-                bool finished = Utility.ExecuteProgramWithExitCode(fileName, arguments, 120000, out exitCode);
+                bool finished = Utility.ExecuteProgramWithExitCode(fileName, arguments, ClientConsts.ExecutionTimeout, out exitCode);
                 
                 if (finished)
                 {
@@ -846,7 +846,7 @@ namespace DALRITRO.Client.SCComm
             try
             {
                 int exitCode;
-                bool finished = Utility.ExecuteProgramWithExitCode(fileName, parameter, 120000, out exitCode);
+                bool finished = Utility.ExecuteProgramWithExitCode(fileName, parameter, ClientConsts.ExecutionTimeout, out exitCode);
              
                 if (finished)
                 {

@@ -89,10 +89,7 @@ namespace DALRITRO.Client.SCComm
     {
         public const string SCCOMMROOT_DIR_NAME = "sccomm";
         public static readonly string SccommRootDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), SCCOMMROOT_DIR_NAME);
-        /// <summary>
-        /// This is the folder holding the running assembly, not the full path of the exe.
-        /// </summary>
-        static public readonly string SccommExeFullPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+        static public readonly string SccommExeDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
         public const string SCCOMMCONFI_FILENAME = "SCComm.xml";
         public const string SCCOMMCONFI_DEFAULT_FILENAME = "SCComm.exe.config";
         public const string SCCOMMINFO_FILENAME = "SCCommInfo.xml";

@@ -760,21 +760,21 @@ namespace DALRITRO.Client.SCComm
             string[] data = line.Split(new char[] { '\t' });
 
             // new client use time format : mm/dd/yyyy hh:mm:ss AM , it contains space char.
-            int firstColumnVisble = 0;
+            int columnOffset = 0;
             string logTime = data[0];
             // The newer time column holds a date and a time with a space between them. It also
-            // adds one column, so every later index shifts by firstColumnVisble. A '/' at index 0
+            // adds one column, so every later index shifts by columnOffset. A '/' at index 0
             // does not count.
             if (logTime.IndexOf("/") > 0)
             {
-                firstColumnVisble = 1;
+                columnOffset = 1;
                 // Only the time of day is kept, in 24-hour form: "MM/dd/yyyy hh:mm:ss PM" gives
                 // "HH:mm:ss".
                 logTime = DateTime.Parse(logTime, CultureInfo.GetCultureInfo("en-US")).ToString("HH:mm:ss", CultureInfo.InvariantCulture);
             }
 
-            string clientUsername = data[1 + firstColumnVisble];
-            string logType = data[2 + firstColumnVisble];
+            string clientUsername = data[1 + columnOffset];
+            string logType = data[2 + columnOffset];
 
             NetworkInfo networkInfo = ClientHostInfo.GetNetworkInfo();
             if (networkInfo.IPAddress.Length == 0)
@@ -789,7 +789,7 @@ namespace DALRITRO.Client.SCComm
             // IP-BLOCK produces no record.
             if (String.Compare(logType, "MESSAGE", true) == 0)
             {
-                string text = data[3 + firstColumnVisble];
+                string text = data[3 + columnOffset];
 
                 StringBuilder lineBuilder = dstSysLog;
 
@@ -826,11 +826,11 @@ namespace DALRITRO.Client.SCComm
 
             if (String.Compare(logType, "DETECTION", true) == 0)
             {
-                string title = data[3 + firstColumnVisble];
-                string infectionId = data[4 + firstColumnVisble];
+                string title = data[3 + columnOffset];
+                string infectionId = data[4 + columnOffset];
                 // "none" is matched with case, and "SUCCESS" is matched ignoring case, which maps
                 // it to QUARANTINE. The same mapping is used for scan report items.
-                string action = data[5 + firstColumnVisble] == "none" ? "" : data[5 + firstColumnVisble];
+                string action = data[5 + columnOffset] == "none" ? "" : data[5 + columnOffset];
                 if (String.Compare(action, "SUCCESS", true) == 0)
                 {
                     action = "QUARANTINE";
@@ -879,7 +879,7 @@ namespace DALRITRO.Client.SCComm
 
             if (String.Compare(logType, "IP-BLOCK", true) == 0)
             {
-                string text = data[3 + firstColumnVisble];
+                string text = data[3 + columnOffset];
                 string destUrl = string.Empty;
                 // The host is the text between the first two '(', and the IP is the first text in
                 // parentheses that holds no other. A field whose pattern does not match stays empty.

@@ -72,10 +72,10 @@ namespace DALRITRO.Client.SCComm
         /// </summary>
         private static void ResetConfigFilePath()
         {
-            var path = System.IO.Path.Combine(SccommConsts.SccommExeFullPath, SccommConsts.SCCOMMCONFI_DEFAULT_FILENAME);
+            var path = System.IO.Path.Combine(SccommConsts.SccommExeDirectory, SccommConsts.SCCOMMCONFI_DEFAULT_FILENAME);
             if (!System.IO.File.Exists(path))
             {
-                path = System.IO.Path.Combine(SccommConsts.SccommExeFullPath, SccommConsts.SCCOMMCONFI_FILENAME);
+                path = System.IO.Path.Combine(SccommConsts.SccommExeDirectory, SccommConsts.SCCOMMCONFI_FILENAME);
                 if (System.IO.File.Exists(path))
                 {
                     AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", path);

@@ -793,7 +793,7 @@ namespace DALRITRO.Client.SCComm.Installation
 
             // A fixed list of component IDs. Only values or subkeys named after this product code
             // are removed under each one, so entries belonging to other products stay in place.
-            string[] componentIddArray = new string[] { "5C9414C2E5ABB387B6961AE6A4D8948D",
+            string[] componentIdArray = new string[] { "5C9414C2E5ABB387B6961AE6A4D8948D",
                                                         "D5893182AD9979701A3E03B3DC5BC423",
                                                         "1D6248484064B682FFF4782884FD5141",
                                                         "3F104CA3803A5CF90F430F8B28E15A54",
@@ -821,14 +821,14 @@ namespace DALRITRO.Client.SCComm.Installation
                                                         "B513DEBFC8C7BAF543E75192D47DB287"
                                                        };
 
-            int length = componentIddArray.Length;
+            int length = componentIdArray.Length;
             for (int i = 0; i < length; i++)
             {
                 try
                 {
                     // Each component is tried separately so that one failure does not stop the
                     // rest.
-                    RemoveMsiComponentInfo(componentIddArray[i], productCode);
+                    RemoveMsiComponentInfo(componentIdArray[i], productCode);
                 }
                 catch (Exception ex)
                 {
