@@ -42,7 +42,9 @@ namespace SC.Common
         {
             lock (_pending)
             {
-                _pending[e.FullPath] = new KeyValuePair<FileSystemEventArgs, string>(e, Stamp(e.FullPath));
+                // No stamp yet: the next check takes it, so a file is handed on only after a
+                // whole check period without a change, not at a check that comes just after.
+                _pending[e.FullPath] = new KeyValuePair<FileSystemEventArgs, string>(e, string.Empty);
             }
         }
 

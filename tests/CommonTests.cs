@@ -101,17 +101,20 @@ namespace Tests
             var received = new ManualResetEvent(false);
             RenamedEventArgs args = null;
             object sender = null;
-            using (var timer = new FileWatcherTimer(new RenamedEventHandler((s, e) => { sender = s; args = e; received.Set(); })))
+            string content = null;
+            using (var timer = new FileWatcherTimer(new RenamedEventHandler((s, e) => { sender = s; args = e; content = File.ReadAllText(e.FullPath); received.Set(); })))
             {
                 File.WriteAllText(file, "1");
+                // The event comes just before the timer's first check, the change just after it.
+                Thread.Sleep(400);
                 timer.OnFileChanged(null, new FileSystemEventArgs(WatcherChangeTypes.Created, folder, Path.GetFileName(file)));
-                Thread.Sleep(300);
+                Thread.Sleep(200);
                 File.AppendAllText(file, "\n12/14/2026 10:00:00 AM");
                 Assert.True(received.WaitOne(5000));
             }
             Assert.Same(typeof(FileWatcherTimer), sender.GetType());
             Assert.Equal(file, args.FullPath);
-            Assert.Equal("1\n12/14/2026 10:00:00 AM", File.ReadAllText(file));
+            Assert.Equal("1\n12/14/2026 10:00:00 AM", content);
         }
 
         [Fact]
